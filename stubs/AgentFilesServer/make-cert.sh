@@ -12,4 +12,6 @@ openssl pkcs12 -export -in "$dir/cert.pem" -inkey "$dir/cert.key" -out "$dir/cer
   -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -passout pass:
 certmgr -list -c Trust | grep -F -A4 "Subject Name:  CN=$name" | sed -n 's/.*Unique Hash: *//p' |
   while read -r hash; do certmgr -del -c Trust "$hash" >/dev/null; done
+# The BTLS store names a certificate by its subject's hash, which an earlier run's shares.
+rm -f "${XDG_CONFIG_HOME:-$HOME/.config}/.mono/new-certs/Trust/$(openssl x509 -noout -subject_hash -in "$dir/cert.pem").0"
 cert-sync --user "$dir/cert.pem"
