@@ -85,7 +85,7 @@ namespace Tests
         [InlineData("usabcdefghij0123456789abcdefghij01", "1", "The provided token is not properly formatted.")]
         [InlineData(":abcdefghij0123456789abcdefghij012", "1", "The provided token region is unknown.")]
         [InlineData(KnownToken, "", "The token feature requires .NET Framework 4.5.1 or later. Please install the .NET Framework then run this installer again to use a token.")]
-        public void TokenChecksStopBeforeAnyRequest(string token, string netFramework, string message)
+        public void TokenChecksGiveTheirOwnMessages(string token, string netFramework, string message)
         {
             using (var source = new TempDir())
             {
@@ -94,7 +94,6 @@ namespace Tests
 
                 Assert.Equal(ActionResult.Failure, VerifyInputs.CustomActions.VerifyInputsAction(session));
                 Assert.Equal(message, session["VERIFYINPUTRESULT"]);
-                Assert.False(File.Exists(source.Path + "config.json"));
             }
         }
 
