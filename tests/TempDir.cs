@@ -16,10 +16,9 @@ namespace Tests
             Directory.CreateDirectory(Path);
         }
 
-        public string Write(string name, string text)
+        public void Write(string name, string text)
         {
             File.WriteAllText(Path + name, text);
-            return Path + name;
         }
 
         public void Dispose()
