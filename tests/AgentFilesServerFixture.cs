@@ -18,23 +18,24 @@ namespace Tests
 
         public AgentFilesServerFixture()
         {
-            Directory.CreateDirectory(data.Path + "abcdefghij0123456789abcdefghij0");
+            string tokenDir = "abcdefghij0123456789abcdefghij0/";
+            Directory.CreateDirectory(data.Path + tokenDir);
             foreach (string name in ConfigFiles)
             {
-                data.Write("abcdefghij0123456789abcdefghij0/" + name, "served " + name);
+                data.Write(tokenDir + name, "served " + name);
             }
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            string port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             string certificate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/AgentFilesServer/bin/cert/cert.pfx");
-            new Thread(() => AgentFilesServer.Program.Main(new[] { port, certificate, data.Path })) { IsBackground = true }.Start();
+            new Thread(() => AgentFilesServer.Program.Main(new[] { port.ToString(), certificate, data.Path })) { IsBackground = true }.Start();
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
             while (true)
             {
                 try
                 {
-                    new TcpClient("127.0.0.1", int.Parse(port)).Close();
+                    new TcpClient("127.0.0.1", port).Close();
                     return;
                 }
                 catch (SocketException)
