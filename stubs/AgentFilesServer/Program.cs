@@ -91,7 +91,8 @@ namespace AgentFilesServer
         }
 
         /// <summary>
-        /// Writes a status line; with a body, also its headers and the body, then closes the connection.
+        /// Writes a status line; with a body, also its headers, which say that the connection closes
+        /// after it, and the body.
         /// </summary>
         private static void Respond(Stream stream, string status, string body)
         {
