@@ -120,14 +120,18 @@ namespace VerifyInputs
                         }
                         catch (Exception ex)
                         {
-                            // For these file errors the entry is written to the temp directory
-                            // instead. CUSTOMCONFIGPATH is repointed so later steps read the files
-                            // from there.
+                            // For these file errors every entry, the ones already written included,
+                            // is written to the temp directory instead. CUSTOMCONFIGPATH is
+                            // repointed so later steps read the whole set from there.
                             if (ex is ArgumentException || ex is ArgumentNullException || ex is PathTooLongException || ex is DirectoryNotFoundException || ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException || ex is System.Security.SecurityException)
                             {
                                 string tempDir = Path.GetTempPath();
-                                File.WriteAllText(pathInside(tempDir, kvp.Key), kvp.Value.ToString());
+                                foreach (KeyValuePair<string, object> entry in resultsToWrite)
+                                {
+                                    File.WriteAllText(pathInside(tempDir, entry.Key), entry.Value.ToString());
+                                }
                                 session["CUSTOMCONFIGPATH"] = tempDir;
+                                break;
                             }
                         }
                     }
