@@ -118,7 +118,7 @@ namespace CopyFiles
                     attributesFileContents = "{ \"attributes\": \"" + customAttributes + "\", \"version\": \"" + customAttributesSchemaVersion + "\"}";
                 }
                 // Unlike the copies, this overwrites any existing attributes file on every run.
-                File.WriteAllText(@pathToCustomAttributesFile,attributesFileContents);
+                File.WriteAllText(pathToCustomAttributesFile,attributesFileContents);
                 session.Log("End CustomAttributesAction handling");
                 session.Log("End CopyFilesAction");
             }
